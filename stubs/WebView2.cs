@@ -1,11 +1,12 @@
 // Stand-in for the WebView2 package (a renderer, not rebuilt here) with the members that Launcher.cs uses: a page shows as
 // its text and a button per <a href>, which navigates, or for target="_blank" raises NewWindowRequested.
+// With the environment variable WEBVIEW2_MISSING=1 it reports no runtime, for the launcher's first run.
 using System; using System.Net; using System.Net.Http; using System.Text.RegularExpressions; using System.Threading.Tasks; using System.Windows.Forms;
 
 namespace Microsoft.Web.WebView2.Core {
     public class WebView2RuntimeNotFoundException : Exception {}
     public class CoreWebView2Environment {
-        public static string GetAvailableBrowserVersionString() { return "0.0 (stand-in)"; }
+        public static string GetAvailableBrowserVersionString() { if (Environment.GetEnvironmentVariable("WEBVIEW2_MISSING")=="1") throw new WebView2RuntimeNotFoundException(); return "0.0 (stand-in)"; }
         public static Task<CoreWebView2Environment> CreateAsync(string userDataFolder=null) { return Task.FromResult(new CoreWebView2Environment()); }
     }
     public class CoreWebView2Settings { public bool AreDevToolsEnabled { get; set; } public bool IsStatusBarEnabled { get; set; } }

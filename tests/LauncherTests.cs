@@ -36,6 +36,13 @@ public class LauncherTests : IDisposable {
         Get<Button>(f,"retry").PerformClick(); Pump(()=>Showing(f,"启动中心")); Quit(f);
     }
 
+    [Fact] public void WithoutTheRuntimeTheStartAsksFirst() {
+        Environment.SetEnvironmentVariable("WEBVIEW2_MISSING","1");
+        try { var f=Open(); Pump(()=>Get<Button>(f,"retry").Visible); Assert.Equal("需要安装微软界面运行组件（首次使用一次）。",Get<Label>(f,"status").Text); Assert.Equal(new[]{"首次准备"},boxes); Quit(f); }
+        finally { Environment.SetEnvironmentVariable("WEBVIEW2_MISSING",null); }
+        Assert.False(File.Exists(Path.Combine(Root,"client-data","service.pid")));
+    }
+
     [Fact] public void LinksAndPopUpsStayOnTheService() {
         File.WriteAllText(Path.Combine(Root,"site","links.html"),"链接 <a href=\"/portal/account\">a</a> <a href=\"https://example.com/\">b</a> <a href=\"http://127.0.0.1:13201/\">c</a> <a href=\"/portal/account\" target=\"_blank\">d</a> <a href=\"https://example.com/\" target=\"_blank\">e</a>");
         var f=Open(); Pump(()=>Showing(f,"启动中心")); var core=Get<Microsoft.Web.WebView2.WinForms.WebView2>(f,"view").CoreWebView2;
