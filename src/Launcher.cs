@@ -42,14 +42,14 @@ class Launcher : Form {
                 using (var client=new WebClient()) { client.DownloadProgressChanged += (s,e)=>status.Text="正在下载界面组件："+e.ProgressPercentage+"%"; await client.DownloadFileTaskAsync("https://go.microsoft.com/fwlink/p/?LinkId=2124703",setup); }
                 status.Text="正在校验并安装微软界面组件…";
                 var install=new Process{StartInfo=new ProcessStartInfo("powershell.exe","-NoProfile -ExecutionPolicy Bypass -File \""+Path.Combine(root,"tools","Install-WebView.ps1")+"\"")
-                    {UseShellExecute=false,CreateNoWindow=true}}; install.Start(); await Task.Run(()=>install.WaitForExit()); if (install.ExitCode!=0) throw new Exception("界面组件安装失败，请检查网络后重试。");
+                    {UseShellExecute=false,CreateNoWindow=true}}; using (install) { install.Start(); await Task.Run(()=>install.WaitForExit()); if (install.ExitCode!=0) throw new Exception("界面组件安装失败，请检查网络后重试。"); }
             }
             status.Text="正在启动本机课堂服务…";
             proc = new Process { StartInfo=new ProcessStartInfo("powershell.exe","-NoProfile -ExecutionPolicy Bypass -File \""+Path.Combine(root,"tools","Launch.ps1")+"\" -NoBrowser -WebOnly")
                 { UseShellExecute=false, CreateNoWindow=true } };
             // Waiting on a pool thread keeps the UI responsive. A non-zero exit goes to the catch,
             // which shows Retry.
-            proc.Start(); await Task.Run(()=>proc.WaitForExit()); if (proc.ExitCode!=0) throw new Exception("本机服务启动失败，请检查安装目录中的日志。");
+            using (proc) { proc.Start(); await Task.Run(()=>proc.WaitForExit()); if (proc.ExitCode!=0) throw new Exception("本机服务启动失败，请检查安装目录中的日志。"); }
             // The WebView is set up only once. A retry restarts the service but reuses the
             // existing environment.
             if (!ready) {
@@ -89,7 +89,7 @@ class Launcher : Form {
                 }
                 if (!preparing) { try {
                     var stop=new Process{StartInfo=new ProcessStartInfo("powershell.exe","-NoProfile -ExecutionPolicy Bypass -File \""+Path.Combine(root,"tools","Stop.ps1")+"\" -Quiet")
-                        {UseShellExecute=false,CreateNoWindow=true}}; stop.Start(); await Task.Run(()=>stop.WaitForExit()); if(stop.ExitCode!=0) { MessageBox.Show("后台任务尚未停止，请稍后重试。","退出提示"); checkingClose=false; return; }
+                        {UseShellExecute=false,CreateNoWindow=true}}; using (stop) { stop.Start(); await Task.Run(()=>stop.WaitForExit()); if(stop.ExitCode!=0) { MessageBox.Show("后台任务尚未停止，请稍后重试。","退出提示"); checkingClose=false; return; } }
                 } catch { checkingClose=false; return; } }
             } catch { MessageBox.Show("无法确认课堂状态，请检查连接并保存录音后再退出。","关闭软件"); checkingClose=false; return; }
             closing=true; Close();
