@@ -32,10 +32,10 @@ class Launcher : Form {
     async Task Start() {
         retry.Visible=false; status.Visible=true;
         try {
-            Process proc; var used=false;
+            Process proc; var runtimeMissing=false;
             // The probe throws only when no runtime is installed.
-            try { CoreWebView2Environment.GetAvailableBrowserVersionString(); } catch (WebView2RuntimeNotFoundException) { used=true; }
-            if (used) {
+            try { CoreWebView2Environment.GetAvailableBrowserVersionString(); } catch (WebView2RuntimeNotFoundException) { runtimeMissing=true; }
+            if (runtimeMissing) {
                 status.Text="需要安装微软界面运行组件（首次使用一次）。";
                 if (MessageBox.Show("需要下载微软 WebView2 组件来显示软件界面。现在安装？", "首次准备", MessageBoxButtons.OKCancel)!=DialogResult.OK) { retry.Visible=true; return; }
                 Directory.CreateDirectory(Path.Combine(root,"downloads")); var setup=Path.Combine(root,"downloads","MicrosoftEdgeWebview2Setup.exe");
