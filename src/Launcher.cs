@@ -32,7 +32,7 @@ class Launcher : Form {
     async Task Start() {
         retry.Visible=false; status.Visible=true;
         try {
-            Process proc; var runtimeMissing=false;
+            var runtimeMissing=false;
             // The probe throws only when no runtime is installed.
             try { CoreWebView2Environment.GetAvailableBrowserVersionString(); } catch (WebView2RuntimeNotFoundException) { runtimeMissing=true; }
             if (runtimeMissing) {
@@ -45,7 +45,7 @@ class Launcher : Form {
                     {UseShellExecute=false,CreateNoWindow=true}}; using (install) { install.Start(); await Task.Run(()=>install.WaitForExit()); if (install.ExitCode!=0) throw new Exception("界面组件安装失败，请检查网络后重试。"); }
             }
             status.Text="正在启动本机课堂服务…";
-            proc = new Process { StartInfo=new ProcessStartInfo("powershell.exe","-NoProfile -ExecutionPolicy Bypass -File \""+Path.Combine(root,"tools","Launch.ps1")+"\" -NoBrowser -WebOnly")
+            var proc = new Process { StartInfo=new ProcessStartInfo("powershell.exe","-NoProfile -ExecutionPolicy Bypass -File \""+Path.Combine(root,"tools","Launch.ps1")+"\" -NoBrowser -WebOnly")
                 { UseShellExecute=false, CreateNoWindow=true } };
             // Waiting on a pool thread keeps the UI responsive. A non-zero exit goes to the catch,
             // which shows Retry.
